@@ -1,0 +1,12 @@
+namespace LANLETRA.ProRender.Visualize.Api
+{
+    public class RprVizMaterialChanged
+    {
+        public RprVizMaterial Material { get; private set; }
+
+        public RprVizMaterialChanged(RprVizMaterial material)
+        {
+            Material = material;
+        }
+    }
+}
