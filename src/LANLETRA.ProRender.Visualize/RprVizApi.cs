@@ -6,12 +6,12 @@ using LANLETRA.ProRender.Framework.Config;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Logging;
 using LANLETRA.ProRender.Visualize.Extensions;
-using Daldarix.Common.Base.Diagnostics;
-using Daldarix.Common.Base.Types;
-using Daldarix.Common.Interfaces.Framework;
-using Daldarix.Common.Interfaces.Iray;
-using Daldarix.Common.Interfaces.Raytrace;
-using Daldarix.Common.Interfaces.Raytrace.Data;
+using Bunkspeed.Common.Base.Diagnostics;
+using Bunkspeed.Common.Base.Types;
+using Bunkspeed.Common.Interfaces.Framework;
+using Bunkspeed.Common.Interfaces.Iray;
+using Bunkspeed.Common.Interfaces.Raytrace;
+using Bunkspeed.Common.Interfaces.Raytrace.Data;
 
 namespace LANLETRA.ProRender.Visualize.Api
 {

@@ -3,9 +3,9 @@ using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Maths;
 using LANLETRA.ProRender.Visualize.Extensions;
-using Daldarix.Common.Base.Types;
-using Daldarix.Common.Interfaces.Raytrace.Data;
-using Image = Daldarix.Common.Interfaces.Raytrace.Data.Image;
+using Bunkspeed.Common.Base.Types;
+using Bunkspeed.Common.Interfaces.Raytrace.Data;
+using Image = Bunkspeed.Common.Interfaces.Raytrace.Data.Image;
 
 
 namespace LANLETRA.ProRender.Visualize.Api

@@ -10,7 +10,6 @@ using Bunkspeed.Common.Interfaces.Framework;
 using Bunkspeed.Common.Interfaces.Raytrace.Data;
 using Bunkspeed.Common.Base.Diagnostics;
 using LANLETRA.ProRender.Engine.Core;
-using LANLETRA.ProRender.Visualize.Events;
 using LANLETRA.ProRender.Framework.Maths;
 using LANLETRA.ProRender.Visualize.Extensions;
 
