@@ -6,6 +6,9 @@ using LANLETRA.ProRender.Framework.Config;
 using LANLETRA.ProRender.Framework.Utilities;
 using LANLETRA.ProRender.Visualize.Api;
 
+// Tests share process-wide state (the PRORENDER_GPUS variable, the renderer threads): run them one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ProRender.Visualize.Tests
 {
     /// <summary>
