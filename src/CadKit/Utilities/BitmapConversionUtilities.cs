@@ -76,7 +76,7 @@ namespace LANLETRA.ProRender.CADKit.Utilities
                 // convert G
                 shortpixels[index + 1] = (ushort)(Math.Min(65535, floatpixels[index + 1] / alpha * 65535.0f * greenattenuation));
                 // convert B
-                shortpixels[index + 2] = (ushort)(Math.Min(65535, floatpixels[index + 2] / alpha * 65535.0f)*blueattenuation);
+                shortpixels[index + 2] = (ushort)(Math.Min(65535, floatpixels[index + 2] / alpha * 65535.0f * blueattenuation));
                 // convert A
                 shortpixels[index + 3] = 65535; // fully opaque
             }
