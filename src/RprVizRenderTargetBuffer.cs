@@ -218,6 +218,7 @@ namespace LANLETRA.ProRender.Visualize.Api
         public void SetCanvases(List<Bunkspeed.Common.Interfaces.Framework.RenderLayers> canvases)
         {
             FreeBuffer();
+            _width = 0;
             if (_frame != null)
             {
                 for (int i = 0; i < _frame.Length; i++)
