@@ -178,6 +178,7 @@ namespace ProRender.Visualize.Tests
             var metallic = ConvertMaterial(new PbrMaterial
             {
                 DiffuseColor = new Color4F(0.5f, 0.5f, 0.5f, 1), Workflow = PbrMaterial.WorkflowEnum.Metallic, PbrRoughness = 0.4f, PbrMetallic = 0.7f, PbrIor = 1.5f,
+                PbrTransparency = 0.5f, TransparencyColor = new Color3F(0.5f, 0.25f, 1), PbrColorDensity = 2,
             });
             var specular = ConvertMaterial(new PbrMaterial
             {
@@ -190,6 +191,8 @@ namespace ProRender.Visualize.Tests
             Assert.True(metallic.ReflectionIsMetallic);
             Assert.True(metallic.ReflectionColorIsDiffuse);
             Assert.Equal(0.7f, metallic.ReflectionMetalness);
+            AssertColor(0.2176f, 0.0474f, 1, metallic.RefractionAbsoprtionColor);
+            Assert.Equal(2, metallic.RefractionAbsoprtionDistance);
             AssertColor(0.0474f, 0.2176f, 1, specular.ReflectionColor);
             Assert.False(specular.ReflectionIsMetallic);
             Assert.Equal(0.25f, specular.ReflectionRoughness);

@@ -727,6 +727,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             Data.RefractionCaustics = true;
             if (material.PbrTransparency > 0.0f)
             {
+                Data.RefractionColor = Color.FromViz(material.TransparencyColor.InvGamma());
                 if (!material.PbrTwoSidedRendering)
                 {
                     Data.RefractionIsThinSurface = 0.0f;
@@ -741,7 +742,6 @@ namespace LANLETRA.ProRender.Visualize.Api
                     Data.RefractionIor = 1.001f;
                 }
 
-                Data.RefractionColor = Color.FromViz(material.TransparencyColor.InvGamma());
                 Data.RefractionWeight = material.PbrTransparency * 0.98f;
 
                 Data.DiffuseWeight = 1.0f - Data.RefractionWeight;
