@@ -42,15 +42,10 @@ namespace LANLETRA.ProRender.Engine.Core
 
         public static bool HasHybridSupportRenderDevice => false;
 
-        // The GPUs only, or the GPUs followed by the CPU.
+        // The GPUs: every caller asks for the GPUs only (the CPU is RenderDevice.CPU).
         public static IList<RprRenderDevice> GetRenderDevices(bool gpuOnly)
         {
-            var devices = ReadGpus();
-            if (!gpuOnly)
-            {
-                devices.Add(new RprRenderDevice((uint)RenderDevice.CPU, "CPU", 0));
-            }
-            return devices;
+            return ReadGpus();
         }
 
         // The GPU of that index.

@@ -43,7 +43,6 @@ namespace LANLETRA.ProRender.Engine.Core
     {
         public enum Mode
         {
-            Off,
             FastInteractive
         }
     }
@@ -139,10 +138,6 @@ namespace LANLETRA.ProRender.Engine.Core
             }
         }
 
-        // What the plug-in set up.
-        public RprInteractiveController.Mode InteractiveMode { get; private set; }
-        public bool HasRenderSync { get; private set; }
-        public int RenderWaitTimeout { get; private set; }
         public uint PassLimit
         {
             get
@@ -211,19 +206,17 @@ namespace LANLETRA.ProRender.Engine.Core
             IsInitialized = true;
         }
 
+        // Interactive modes, render sync and wait timeouts pace a real GPU's passes; the stand-in's passes need none.
         public void SetInteractiveMode(RprInteractiveController.Mode mode)
         {
-            InteractiveMode = mode;
         }
 
         public void AddRenderSync()
         {
-            HasRenderSync = true;
         }
 
         public void SetRenderWaitTimeout(int milliseconds)
         {
-            RenderWaitTimeout = milliseconds;
         }
 
         // A pass limit of 0 still renders one pass.
