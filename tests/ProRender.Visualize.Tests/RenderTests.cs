@@ -9,6 +9,7 @@ using Bunkspeed.Common.Base.Types;
 using Bunkspeed.Common.Interfaces.Framework;
 using Bunkspeed.Common.Interfaces.Raytrace;
 using Bunkspeed.Common.Interfaces.Raytrace.Data;
+using Bunkspeed.Common.Interfaces.System;
 using LANLETRA.ProRender.Framework.Config;
 using LANLETRA.ProRender.Framework.Diagnostics;
 using LANLETRA.ProRender.Visualize.Api;
@@ -147,6 +148,36 @@ namespace ProRender.Visualize.Tests
         }
 
         [Fact]
+        public void AutoRendersHybridOnlyWhenAGpuSupportsItAndAHybridRenderCountsEachIteration()
+        {
+            var gpus = Environment.GetEnvironmentVariable(GpusVariable);
+            try
+            {
+                Environment.SetEnvironmentVariable(GpusVariable, "Radeon A:8192;Radeon B:16384:hybrid");
+                using (var api = Start(Auto()))
+                {
+                    var target = ColorTarget(api);
+                    var renderer = api.CreateRenderer("scene", "irt", false);
+
+                    Assert.Equal(RenderingSystem.Hybrid, MainContext(api).Config.Renderer.RenderingSystem);
+                    Assert.True(MainContext(api).Renderer.Context.IsHybrid);
+                    Assert.Equal(RenderResult.Complete, renderer.Render(target, true, 3));
+                    Assert.Equal(3, renderer.Iterations);
+                }
+
+                Environment.SetEnvironmentVariable(GpusVariable, "Radeon A:8192;Radeon B:16384");
+                using (var api = Start(Auto()))
+                {
+                    Assert.Equal(RenderingSystem.Igpu, MainContext(api).Config.Renderer.RenderingSystem);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(GpusVariable, gpus);
+            }
+        }
+
+        [Fact]
         public void RenderSettingsAttributesSelectTheQualityModeAndRenderingSystem()
         {
             using (var host = new TestHost())
@@ -225,6 +256,13 @@ namespace ProRender.Visualize.Tests
         private static Configuration GpuZeroOnly()
         {
             return new Configuration { RendererOptions = { ["GPU"] = 1, ["CPU"] = 0 } };
+        }
+
+        private static Configuration Auto()
+        {
+            var configuration = GpuZeroOnly();
+            configuration.RendererOptions["RenderingSystem"] = RenderingMethodEnum.Auto;
+            return configuration;
         }
 
         private static IRenderTarget ColorTarget(RprVizApi api)

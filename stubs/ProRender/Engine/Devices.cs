@@ -1,5 +1,6 @@
 // Stand-in for the ProRender engine's render devices (LANLETRA.ProRender.Engine.Core): this machine has no GPU, so the
-// GPUs are the ones named in the environment variable PRORENDER_GPUS ("name:memoryMB" entries separated by ';').
+// GPUs are the ones named in the environment variable PRORENDER_GPUS ("name:memoryMB" entries separated by ';'; an entry
+// ending in ":hybrid" names a GPU that supports hybrid rendering).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,11 +14,12 @@ namespace LANLETRA.ProRender.Engine.Core
 
     public class RprRenderDevice
     {
-        internal RprRenderDevice(uint flag, string publicName, long videoMemory)
+        internal RprRenderDevice(uint flag, string publicName, long videoMemory, bool hybridSupport)
         {
             Flag = flag;
             PublicName = publicName;
             VideoMemory = videoMemory;
+            HybridSupport = hybridSupport;
         }
 
         public uint Flag { get; }
@@ -25,11 +27,14 @@ namespace LANLETRA.ProRender.Engine.Core
 
         // In MB.
         public long VideoMemory { get; }
+
+        public bool HybridSupport { get; }
     }
 
     public static class RprDevices
     {
         private const string GpusVariable = "PRORENDER_GPUS";
+        private const string HybridField = ":hybrid";
 
         // The GPUs, read from the environment each time.
         public static IList<RprRenderDevice> RenderDevices => ReadGpus();
@@ -40,7 +45,7 @@ namespace LANLETRA.ProRender.Engine.Core
 
         public static bool HasWhiteListedRenderDevice => ReadGpus().Count > 0;
 
-        public static bool HasHybridSupportRenderDevice => false;
+        public static bool HasHybridSupportRenderDevice => ReadGpus().Any(d => d.HybridSupport);
 
         // The GPUs: every caller asks for the GPUs only (the CPU is RenderDevice.CPU).
         public static IList<RprRenderDevice> GetRenderDevices(bool gpuOnly)
@@ -63,14 +68,20 @@ namespace LANLETRA.ProRender.Engine.Core
             {
                 return gpus;
             }
-            foreach (var entry in value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var gpu in value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
+                string entry = gpu.Trim();
+                bool hybrid = entry.EndsWith(HybridField, StringComparison.OrdinalIgnoreCase);
+                if (hybrid)
+                {
+                    entry = entry.Substring(0, entry.Length - HybridField.Length);
+                }
                 int colon = entry.LastIndexOf(':');
                 string name = colon < 0 ? entry : entry.Substring(0, colon);
                 long memory = colon < 0 ? 0 : long.Parse(entry.Substring(colon + 1).Trim());
                 int index = gpus.Count;
                 uint flag = 1u << (index < 4 ? index : index + 1);
-                gpus.Add(new RprRenderDevice(flag, name.Trim(), memory));
+                gpus.Add(new RprRenderDevice(flag, name.Trim(), memory, hybrid));
             }
             return gpus;
         }
