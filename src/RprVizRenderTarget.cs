@@ -107,6 +107,9 @@ namespace LANLETRA.ProRender.Visualize.Api
             if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha);
 
+            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth)
+                _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth);
+
             if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal);
 

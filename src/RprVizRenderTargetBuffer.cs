@@ -110,7 +110,7 @@ namespace LANLETRA.ProRender.Visualize.Api
                     {
                         SetSize(renderTarget.Width, renderTarget.Height, newLayerCount);
                     }
-                    for (int layer = 0; layer < newLayerCount; layer++)
+                    for (int layer = 0; layer < layers.Count; layer++)
                     {
                         for (int canvas = 0; canvas < _canvases.Count; canvas++)
                         {
@@ -321,7 +321,7 @@ namespace LANLETRA.ProRender.Visualize.Api
                     break;
 
                 case RenderTargetType.PrimaryAlbedo:
-                    _frame[canvas] = frameBuffers.GetAovData128(Aov.ObjectGroupId, ref _frame[canvas].Pixels);
+                    _frame[canvas] = frameBuffers.GetAovData128(Aov.DiffuseAlbedo, ref _frame[canvas].Pixels);
                     break;
 
                 case RenderTargetType.Depth:

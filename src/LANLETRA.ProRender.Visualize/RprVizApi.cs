@@ -295,7 +295,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 		#region contexts
 		void CreateMainContext()
 		{
-			if (VisualizeConfig == null || GetContext() != null)
+			if (VisualizeConfig == null || Config == null || _contexts.ContainsKey(MainContextId))
 			{
 				return;
 			}

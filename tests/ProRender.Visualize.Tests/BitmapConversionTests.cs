@@ -22,9 +22,13 @@ namespace ProRender.Visualize.Tests
         }
 
         [Fact]
-        public void LevelsLiftBlackToTheBlackLevelAndLeaveAlphaAlone()
+        public void LevelsLiftBlackToTheBlackLevelSaturateBrightPixelsAndLeaveAlphaAlone()
         {
             Assert.Equal(new byte[] { 25, 25, 25, 7 }, BitmapConversionUtilities.LevelUByteRGBAToUByteRGBA(new byte[] { 0, 0, 0, 7 }, 1, 1, 0.1f, 0.9f));
+
+            // A bright float pixel saturates once the black level is added: it does not wrap past the range.
+            Assert.Equal(new ushort[] { 65535, 6553, 36044, 65535 }, BitmapConversionUtilities.LevelFloatRGBAToUShortRGBA(new[] { 2f, 0f, 0.5f, 1f }, 1, 1, 0.1f, 1f));
+            Assert.Equal(new byte[] { 255, 25, 140, 255 }, BitmapConversionUtilities.LevelFloatRGBAToUByteRGBA(new[] { 0.5f, 0f, 2f, 1f }, 1, 1, 0.1f, 1f));
         }
     }
 }

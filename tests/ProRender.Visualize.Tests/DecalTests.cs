@@ -78,17 +78,23 @@ namespace ProRender.Visualize.Tests
                 DeclareDecalOnBox(t, 2);
                 Assert.True(host.Renderer.Decals.Decals.Single().MirrorX);
 
+                // A projection transform beside the transform leaves the shader's transform as it is.
+                t.ModifyShader("proj", EnvironmentTests.Set(new Function(), "transform", MirrorXY, "projection_transform", Matrix44.Identity));
+                Assert.True(host.Renderer.Decals.Decals.Single().MirrorX);
+
                 t.ModifyShader("proj", EnvironmentTests.Set(new Function(), "transform", Matrix44.Identity));
                 Assert.False(host.Renderer.Decals.Decals.Single().MirrorX);
 
                 t.ModifyAttributes("decalmat", EnvironmentTests.Set(new AttributeSet(), "cutout_opacity", 0.25f));
                 Assert.Equal(0.25f, host.Renderer.Decals.Decals.Single().Opacity);
 
-                // A decal whose material has no image stays out, unless the material hooks another material.
+                // A decal without a material, or whose material has no image, stays out, unless the material hooks another material.
                 t.DeclareMaterial("plain", new Material { UserMaterial = new MatteMaterial() });
                 t.DeclareDecal("d2", EnvironmentTests.Set(Decal(1, "coord"), "material", "plain"));
                 t.DeclareInstance("d2i", new Instance { Attached = "d2" });
-                t.ModifyAttributes("i1", EnvironmentTests.Set(new AttributeSet(), "decals", new[] { "d1i", "d2i", "unknown" }));
+                t.DeclareDecal("d3", new Decal { projectionReference = "proj", coordinateProjectionReference = "coord" });
+                t.DeclareInstance("d3i", new Instance { Attached = "d3" });
+                t.ModifyAttributes("i1", EnvironmentTests.Set(new AttributeSet(), "decals", new[] { "d1i", "d2i", "d3i", "unknown" }));
                 Assert.Equal(new[] { "d1" }, host.Renderer.Decals.Decals.Select(d => d.Id));
 
                 t.ModifyMaterial("plain", EnvironmentTests.Set(new Material { UserMaterial = new MatteMaterial() }, "hooked_material", "decalmat"));

@@ -125,5 +125,36 @@ namespace ProRender.Visualize.Tests
                 Assert.False(shape.VisibleInSecondaryRays);
             }
         }
+
+        [Fact]
+        public void GroupInstanceTransformReachesInstancesTheGroupIsGivenLaterAndARedeclaredGroupReplacesTheFirst()
+        {
+            using (var host = new TestHost())
+            {
+                var t = host.Transaction;
+                DeclareRed(host);
+                t.DeclareTriangleMesh("box", Box());
+                t.DeclareInstance("i1", TestHost.With(new Instance { Attached = "box" }, "material", "red"));
+                t.DeclareInstance("i2", TestHost.With(new Instance { Attached = "box" }, "material", "red"));
+                t.DeclareGroup("inner", new Group { Attached = { "i1" } });
+                t.DeclareInstance("gi", new Instance { Attached = "inner" });
+                t.DeclareGroup("root", new Group { Attached = { "gi" } });
+                t.DeclareScene("scene", new Scene { RootGroup = "root" });
+                var translation = Matrix34.Identity;
+                translation.M41 = 1;
+                translation.M42 = 2;
+                translation.M43 = 3;
+                t.SetInstanceTransform("gi", new InstanceTransform { Transform = translation });
+                var model = host.Renderer.Systems.Model;
+                Assert.Equal(new Vector3(1, 2, 3), model.GetShape("i1box").Transform.GetTranslation());
+
+                t.ModifyGroup("inner", new Group { Attached = { "i1", "i2" } });
+                Assert.Equal(new Vector3(1, 2, 3), model.GetShape("i2box").Transform.GetTranslation());
+
+                t.DeclareGroup("root", new Group { Attached = { "gi" } });
+                t.GroupInstanceDelete("root", "gi");
+                Assert.False(model.GetShape("i1box").Visible);
+            }
+        }
     }
 }

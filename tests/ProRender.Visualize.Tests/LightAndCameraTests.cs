@@ -17,7 +17,7 @@ namespace ProRender.Visualize.Tests
         private const float Precision = 1e-5f;
 
         [Fact]
-        public void RectangleLightInTheSceneRootReachesTheRendererAndFollowsModifyAndDelete()
+        public void RectangleLightInTheSceneRootReachesTheRendererAndFollowsModifyAndDeleteAndLeavesWithoutAMaterial()
         {
             using (var host = new TestHost())
             {
@@ -31,6 +31,10 @@ namespace ProRender.Visualize.Tests
                 Assert.Equal(new[] { 1f, 0.5f, 0.25f }, new[] { light.Color.R, light.Color.G, light.Color.B });
                 Assert.True(light.IsEnabled);
                 Assert.Equal(2.5f, light.Intensity, Precision);
+
+                // A light with no material has no shader graph to read: it leaves the lights until it has one.
+                host.Transaction.ModifyLight("lamp", Rectangle(3, 2));
+                Assert.Empty(host.Renderer.Lights.Lights);
 
                 host.Transaction.ModifyLight("lamp", TestHost.With(Rectangle(3, 2), "material", "lamp_mat"));
                 Assert.Equal(3f, host.Renderer.Lights.Lights.Single().Size.X);

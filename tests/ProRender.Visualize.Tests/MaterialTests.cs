@@ -2,6 +2,7 @@ using System;
 using Bunkspeed.Common.Base.Types;
 using Bunkspeed.Common.Graphics.Direct3DWrapper;
 using Bunkspeed.Common.Graphics.Material;
+using Bunkspeed.Common.Graphics.Material.GenericMdlMaterial;
 using Bunkspeed.Common.Interfaces.Raytrace.Data;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
@@ -173,16 +174,17 @@ namespace ProRender.Visualize.Tests
         }
 
         [Fact]
-        public void PbrMetallicReflectsItsDiffuseColourAndPbrSpecularItsSpecularColour()
+        public void PbrMetallicReflectsItsDiffuseColourAndPbrSpecularItsSpecularColourAndTransparentPbrIsSolidWhenTwoSided()
         {
             var metallic = ConvertMaterial(new PbrMaterial
             {
                 DiffuseColor = new Color4F(0.5f, 0.5f, 0.5f, 1), Workflow = PbrMaterial.WorkflowEnum.Metallic, PbrRoughness = 0.4f, PbrMetallic = 0.7f, PbrIor = 1.5f,
-                PbrTransparency = 0.5f, TransparencyColor = new Color3F(0.5f, 0.25f, 1), PbrColorDensity = 2,
+                PbrTransparency = 0.5f, TransparencyColor = new Color3F(0.5f, 0.25f, 1), PbrColorDensity = 2, PbrTwoSidedRendering = true,
             });
             var specular = ConvertMaterial(new PbrMaterial
             {
                 DiffuseColor = new Color4F(0.5f, 0.5f, 0.5f, 1), Workflow = PbrMaterial.WorkflowEnum.Specular, PbrSpecularColor = new Color3F(0.25f, 0.5f, 1), PbrGlossiness = 0.75f, PbrIor = 1.5f,
+                PbrTransparency = 0.5f,
             });
 
             AssertColor(0.2176f, 0.2176f, 0.2176f, metallic.DiffuseColor);
@@ -193,6 +195,8 @@ namespace ProRender.Visualize.Tests
             Assert.Equal(0.7f, metallic.ReflectionMetalness);
             AssertColor(0.2176f, 0.0474f, 1, metallic.RefractionAbsoprtionColor);
             Assert.Equal(2, metallic.RefractionAbsoprtionDistance);
+            Assert.Equal(0, metallic.RefractionIsThinSurface);
+            Assert.Equal(1, specular.RefractionIsThinSurface);
             AssertColor(0.0474f, 0.2176f, 1, specular.ReflectionColor);
             Assert.False(specular.ReflectionIsMetallic);
             Assert.Equal(0.25f, specular.ReflectionRoughness);
@@ -202,6 +206,19 @@ namespace ProRender.Visualize.Tests
                 Assert.Equal(1, data.ReflectionWeight);
                 Assert.Equal(1.5f, data.ReflectionIor);
             }
+        }
+
+        [Fact]
+        public void MdlAnisotropyParametersMakeTheMaterialReflectiveButNotTransmissive()
+        {
+            var mdl = new Bunkspeed.Common.Interfaces.Raytrace.Data.GenericMdlMaterial();
+            mdl.MaterialParameterItemList.Add(new MaterialParameterItem { ParameterName = "anisotropy", ParameterValue = 0.5f });
+            mdl.MaterialParameterItemList.Add(new MaterialParameterItem { ParameterName = "anisotropy_rotation", ParameterValue = (float)Math.PI });
+
+            var data = ConvertMaterial(mdl);
+
+            Assert.Equal(new[] { 1f, 0.5f, -0.5f }, new[] { data.ReflectionWeight, data.ReflectionAnisotropy, data.ReflectionAnisotropyRotation });
+            Assert.Equal(0, data.RefractionWeight);
         }
 
         [Fact]

@@ -96,11 +96,19 @@ namespace ProRender.Visualize.Tests
                 Assert.Equal(new[] { BackgroundPixel }, Pixels(target.GetData(0, 0), 8, 4));
 
                 // The target was read: its buffer must allocate again for the new canvases.
-                target.SetMultiCanvases(RenderLayers.Default | RenderLayers.Alpha);
+                target.SetMultiCanvases(RenderLayers.Default | RenderLayers.Alpha | RenderLayers.Depth);
                 renderer.Render(target, true, 1);
-                Assert.Equal(2, target.CanvasCount);
+                Assert.Equal(3, target.CanvasCount);
                 Assert.Equal(new[] { BackgroundPixel }, Pixels(target.GetData(0, 0), 8, 4));
                 Assert.Equal(new[] { "255,255,255,255" }, Pixels(target.GetData(1, 0), 8, 4));
+                Assert.Equal(new[] { "0,0,0,255" }, Pixels(target.GetData(2, 0), 8, 4));
+
+                // A primary albedo target reads the diffuse albedo (black here, where the stand-in draws only the background).
+                var albedo = api.CreateRenderTarget(new RenderTargetOptions { Type = RenderTargetType.PrimaryAlbedo });
+                albedo.SetSize(8, 4);
+                albedo.SetMultiCanvases(RenderLayers.Default | RenderLayers.Albedo);
+                renderer.Render(albedo, true, 1);
+                Assert.Equal(new[] { "0,0,0,255" }, Pixels(albedo.GetData(0, 0), 8, 4));
 
                 target.SetSize(16, 8);
                 renderer.Render(target, true, 1);
@@ -296,7 +304,7 @@ namespace ProRender.Visualize.Tests
         }
 
         // The api keeps its contexts to itself; read what reached the main context's renderer.
-        private static RprVizContext MainContext(RprVizApi api)
+        internal static RprVizContext MainContext(RprVizApi api)
         {
             var contexts = typeof(RprVizApi).GetField("_contexts", BindingFlags.Instance | BindingFlags.NonPublic);
             return ((Dictionary<string, RprVizContext>)contexts.GetValue(api))["main"];

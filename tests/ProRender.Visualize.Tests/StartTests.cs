@@ -40,6 +40,17 @@ namespace ProRender.Visualize.Tests
                 Assert.Equal(6, renderer.ThreadLimit);
                 Assert.Equal(0x10u, renderer.DeviceFlags);
             }
+
+            // A host that configures before it initialises: the main context still reads the settings file.
+            using (var api = new RprVizApi())
+            {
+                api.Configure(configuration);
+                api.Initialize();
+
+                var renderer = RenderTests.MainContext(api).Config.Renderer;
+                Assert.Equal(RenderingSystem.Igpu, renderer.RenderingSystem);
+                Assert.Equal(6, renderer.ThreadLimit);
+            }
         }
 
         [Fact]

@@ -222,7 +222,7 @@ namespace LANLETRA.ProRender.Visualize.Api
                foreach (var gpuDevice in visualizeConfig.GpuDevices)
                {
                   if (gpuDevice == null)
-                     return;
+                     continue;
 
                   if (gpuDevice.Enabled)
                      gpuFlags |= gpuDevice.GpuId;

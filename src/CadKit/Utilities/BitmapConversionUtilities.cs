@@ -119,11 +119,11 @@ namespace LANLETRA.ProRender.CADKit.Utilities
                 float alpha = floatpixels[index + 3];
 
                 // convert R
-                shortpixels[index] = (ushort)(Math.Min(65535, floatpixels[index] / alpha * 65535.0f * levelrange)+(blacklevel * 65535.0f));
+                shortpixels[index] = (ushort)Math.Min(65535, floatpixels[index] / alpha * 65535.0f * levelrange + (blacklevel * 65535.0f));
                 // convert G
-                shortpixels[index + 1] = (ushort)(Math.Min(65535, floatpixels[index + 1] / alpha * 65535.0f * levelrange)+(blacklevel*65535.0f));
+                shortpixels[index + 1] = (ushort)Math.Min(65535, floatpixels[index + 1] / alpha * 65535.0f * levelrange + (blacklevel * 65535.0f));
                 // convert B
-                shortpixels[index + 2] = (ushort)(Math.Min(65535, floatpixels[index + 2] / alpha * 65535.0f * levelrange)+(blacklevel*65535.0f));
+                shortpixels[index + 2] = (ushort)Math.Min(65535, floatpixels[index + 2] / alpha * 65535.0f * levelrange + (blacklevel * 65535.0f));
                 // convert A
                 shortpixels[index + 3] = 65535; // fully opaque
             }
@@ -144,11 +144,11 @@ namespace LANLETRA.ProRender.CADKit.Utilities
                 float alpha = floatpixels[index + 3];
 
 
-                bytepixels[index] = (byte)(Math.Min(255.0f, floatpixels[index + 2] / alpha * 255.0f * levelrange)+(blacklevel*255.0f));
+                bytepixels[index] = (byte)Math.Min(255.0f, floatpixels[index + 2] / alpha * 255.0f * levelrange + (blacklevel * 255.0f));
                 // convert G
-                bytepixels[index + 1] = (byte)(Math.Min(255.0f, floatpixels[index + 1] / alpha * 255.0f * levelrange)+(blacklevel*255.0f)); 
+                bytepixels[index + 1] = (byte)Math.Min(255.0f, floatpixels[index + 1] / alpha * 255.0f * levelrange + (blacklevel * 255.0f)); 
                 // convert B
-                bytepixels[index + 2] = (byte)(Math.Min(255.0f, floatpixels[index] / alpha * 255.0f * levelrange)+(blacklevel*255.0f));
+                bytepixels[index + 2] = (byte)Math.Min(255.0f, floatpixels[index] / alpha * 255.0f * levelrange + (blacklevel * 255.0f));
                 // convert A
                 bytepixels[index + 3] = 255; // fully opaque
             }

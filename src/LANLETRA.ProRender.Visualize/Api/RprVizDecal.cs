@@ -42,7 +42,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 			}
 
 			var invalidImage = Material == null || Material.Data == null || Material.Data.DiffuseColorImage == null;
-			var hookedMaterial = Materials.Get(Material.HookedMaterial);
+			var hookedMaterial = Materials.Get(Material?.HookedMaterial);
 
 			if (invalidImage && hookedMaterial == null)
 			{
@@ -52,8 +52,8 @@ namespace LANLETRA.ProRender.Visualize.Api
 			var data = new DecalData
 			{
 				Id = Name,
-				ColorImage = Material.Data.DiffuseColorImage,
-				MaskImage = Material.Data.TransparencyImage,
+				ColorImage = Material.Data?.DiffuseColorImage,
+				MaskImage = Material.Data?.TransparencyImage,
 				Opacity = _opacity,
 				Depth = Decal.boundsMax.Y,
 				Material = hookedMaterial?.Data
@@ -135,7 +135,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 		{
 			base.SetMaterial(material);
 
-			_opacity = material.CutoutOpacity;
+			_opacity = material?.CutoutOpacity ?? 1.0f;
 			Changed();
 		}
 

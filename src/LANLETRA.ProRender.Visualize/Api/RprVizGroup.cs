@@ -54,6 +54,9 @@ namespace LANLETRA.ProRender.Visualize.Api
 
 			foreach (var instance in _instances)
 			{
+				instance.SetParentTransform(WorldTransform);
+				instance.SetParentMotion(WorldMotion);
+
 				if (!instance.StatusSet)
 				{
 					instance.SetStatus(Visible, Enabled, setStatusChildren);

@@ -41,6 +41,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             if (Renderer.Context.Status == RprContextStatus.ErrorOutOfMemory)
             {
                 _status = RendererStatus.Failed;
+                LastError = new RendererException("Unable to initialize ProRender");
                 RenderEvent?.Invoke(this, new LogEventArgs(MessageLevel.Error, "Unable to initialize ProRender"));
             }
         }

@@ -127,13 +127,13 @@ namespace LANLETRA.ProRender.Visualize.Extensions
 
             if (ReflectionAnisotropy.Contains(param.ParameterName))
             {
-                EnableRefraction(data);
+                data.ReflectionWeight = 1.0f;
                 data.ReflectionAnisotropy = param.GetFloat();
             }
 
             if (ReflectionAnisotropyRotation.Contains(param.ParameterName))
             {
-                EnableRefraction(data);
+                data.ReflectionWeight = 1.0f;
                 data.ReflectionAnisotropyRotation = -param.GetFloat() / (float)(2.0 * Math.PI);
             }
 

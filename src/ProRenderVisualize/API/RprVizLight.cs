@@ -36,6 +36,10 @@ namespace LANLETRA.ProRender.Visualize.Api
         public void AddToData(LightsData lightsData)
         {
             var shaderGraph = GetShaderGraph();
+            if (shaderGraph == null)
+            {
+                return;
+            }
 
             var type = GetLightType();
             var light = new LightData

@@ -728,7 +728,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             if (material.PbrTransparency > 0.0f)
             {
                 Data.RefractionColor = Color.FromViz(material.TransparencyColor.InvGamma());
-                if (!material.PbrTwoSidedRendering)
+                if (material.PbrTwoSidedRendering)
                 {
                     Data.RefractionIsThinSurface = 0.0f;
 

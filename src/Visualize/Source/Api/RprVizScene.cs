@@ -500,7 +500,7 @@ namespace LANLETRA.ProRender.Visualize.Api
         public void AddGroup(string name, Group group)
         {
             var vim = new RprVizGroup(name, group, Events);
-            _groups.Add(name, vim);
+            _groups[name] = vim;
             AddItem(vim);
 
             // Add the instances to the group.

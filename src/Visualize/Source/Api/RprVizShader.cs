@@ -119,7 +119,7 @@ namespace LANLETRA.ProRender.Visualize.Api
         /// </summary>
         private void UpdateProjectionTransform()
         {
-            if (!Attributes.HasEntry(ProjectionTransform))
+            if (!Attributes.HasEntry(ProjectionTransform) || Attributes.HasEntry(Transform))
                 return;
 
             var mat = Matrix.FromViz(Attributes.GetMatrix44(ProjectionTransform));
