@@ -13,7 +13,7 @@ namespace LANLETRA.ProRender.Visualize.Api
    public class RprVizContext : IDisposable
    {
       private string ThumbnailSceneIdPrefix = "thumbnail_scene";
-      private const uint CpuDeviceFlag = 0x10u;
+      private const uint CpuDeviceFlag = (uint)RenderDevice.CPU;
       private RprRenderer _renderer;
       private RprVizScene _scene;
       private bool _disposed;
@@ -132,7 +132,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 
       private void UpdateConfig(Configuration visualizeConfig)
       {
-         uint gpuFlags = 0x0u;
+         uint deviceFlags = 0x0u;
 
          if (IsRenderingThumbnail)
          {
@@ -190,7 +190,7 @@ namespace LANLETRA.ProRender.Visualize.Api
                      }
                      else
                      {
-                        gpuFlags |= CpuDeviceFlag;
+                        deviceFlags |= CpuDeviceFlag;
                         Config.Renderer.ThreadLimit = (int)option.Value;
                      }
                      break;
@@ -200,7 +200,7 @@ namespace LANLETRA.ProRender.Visualize.Api
                      {
                         for (int i = 0; i < Math.Min((int)option.Value, RprDevices.GetRenderDevices(true).Count); i++)
                         {
-                           gpuFlags |= RprDevices.GetRenderDevice(i).Flag;
+                           deviceFlags |= RprDevices.GetRenderDevice(i).Flag;
                         }
                      }
                      break;
@@ -208,16 +208,16 @@ namespace LANLETRA.ProRender.Visualize.Api
             }
          }
 
-         if (gpuFlags == 0)
+         if (deviceFlags == 0)
          {
             Config.Renderer.ThreadLimit = visualizeConfig.CpuLoad > 0f
                ? (int)Math.Ceiling(visualizeConfig.CpuLoad)
                : Environment.ProcessorCount;
             if (visualizeConfig.GpuDetectionEnabled)
             {
-               foreach (var rd in RprVizApi.RenderDevices)
+               foreach (var renderDevice in RprVizApi.RenderDevices)
                {
-                  gpuFlags |= rd.Flag;
+                  deviceFlags |= renderDevice.Flag;
                }
                foreach (var gpuDevice in visualizeConfig.GpuDevices)
                {
@@ -225,23 +225,23 @@ namespace LANLETRA.ProRender.Visualize.Api
                      continue;
 
                   if (gpuDevice.Enabled)
-                     gpuFlags |= gpuDevice.GpuId;
+                     deviceFlags |= gpuDevice.GpuId;
                   else
-                     gpuFlags &= ~gpuDevice.GpuId;
+                     deviceFlags &= ~gpuDevice.GpuId;
                }
             }
 
-            if (!visualizeConfig.GpuDetectionEnabled || gpuFlags == 0 || visualizeConfig.CpuEnabled)
+            if (!visualizeConfig.GpuDetectionEnabled || deviceFlags == 0 || visualizeConfig.CpuEnabled)
             {
-               gpuFlags |= CpuDeviceFlag;
+               deviceFlags |= CpuDeviceFlag;
             }
             else
             {
-               gpuFlags &= ~CpuDeviceFlag;
+               deviceFlags &= ~CpuDeviceFlag;
             }
          }
 
-         Config.Renderer.DeviceFlags = gpuFlags;
+         Config.Renderer.DeviceFlags = deviceFlags;
       }
 
       private void CreateRenderer()

@@ -99,45 +99,44 @@ namespace LANLETRA.ProRender.Visualize.Api
         public void SetMultiCanvases(Bunkspeed.Common.Interfaces.Framework.RenderLayers renderLayers)
         {
             _canvases.Clear();
-            Bunkspeed.Common.Interfaces.Framework.RenderLayers m = renderLayers;
 
             if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Default) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Default)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Default);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Alpha);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Normal);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectUv) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectUv)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectUv) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectUv)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectUv);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectId) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectId)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectId) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectId)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.ObjectId);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe0) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe0)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe0) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe0)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe0);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe1) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe1)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe1) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe1)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe1);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe2) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe2)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe2) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe2)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Lpe2);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Emission) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Emission)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Emission) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Emission)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Emission);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.ShadowCatcher) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.ShadowCatcher)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.ShadowCatcher) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.ShadowCatcher)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.ShadowCatcher);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.AmbientOcclusion) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.AmbientOcclusion)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.AmbientOcclusion) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.AmbientOcclusion)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.AmbientOcclusion);
 
-            if ((m & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Albedo) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Albedo)
+            if ((renderLayers & Bunkspeed.Common.Interfaces.Framework.RenderLayers.Albedo) == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Albedo)
                 _canvases.Add(Bunkspeed.Common.Interfaces.Framework.RenderLayers.Albedo);
 
             UpdateFrameBuffers();
@@ -198,7 +197,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             get => _toonEnabled;
             set
             {
-                _toonEnabled = value && !Renderer.Context.IsDeviceEnabled(16u);
+                _toonEnabled = value && !Renderer.Context.IsDeviceEnabled((uint)RenderDevice.CPU);
                 SceneData.Filters.Toon.Enabled = _toonEnabled;
                 Changed();
             }
@@ -279,7 +278,7 @@ namespace LANLETRA.ProRender.Visualize.Api
         }
         #endregion
 
-        #region Malfunctions
+        #region Methods
         public void Dispose()
         {
             if (_buffer != null)

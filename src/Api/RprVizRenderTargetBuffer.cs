@@ -114,40 +114,39 @@ namespace LANLETRA.ProRender.Visualize.Api
                     {
                         for (int canvas = 0; canvas < _canvases.Count; canvas++)
                         {
-                            RprFrameBuffers l = layers[layer];
+                            RprFrameBuffers frameBuffers = layers[layer];
                             if (_canvases[canvas] == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Default)
                             {
-                                GetColorData(canvas, l);
+                                GetColorData(canvas, frameBuffers);
                                 if (_frame[canvas].IsValid && _data[canvas][layer] != IntPtr.Zero)
                                 {
-                                    SetSize(l.Resolution.X, l.Resolution.Y, newLayerCount);
-                                    PopulateColor(canvas, layer, l.Tile);
+                                    SetSize(frameBuffers.Resolution.X, frameBuffers.Resolution.Y, newLayerCount);
+                                    PopulateColor(canvas, layer, frameBuffers.Tile);
 
-                                    if (Type != RenderTargetType.Lpe && Type != RenderTargetType.Alpha && l.HasAOV(Aov.Alpha))
+                                    if (Type != RenderTargetType.Lpe && Type != RenderTargetType.Alpha && frameBuffers.HasAOV(Aov.Alpha))
                                     {
-                                        GetAlphaData(canvas, l);
+                                        GetAlphaData(canvas, frameBuffers);
                                         if (_frame[canvas] != null && _frame[canvas].IsValid)
                                         {
-                                            PopulateAlpha32(canvas, layer, l.Tile);
+                                            PopulateAlpha32(canvas, layer, frameBuffers.Tile);
                                         }
                                     }
                                 }
                             }
                             else if (_canvases[canvas] == Bunkspeed.Common.Interfaces.Framework.RenderLayers.Depth)
                             {
-                                _frame[canvas] = l.GetCompositeData128("depth", ref _frame[canvas].Pixels);
+                                _frame[canvas] = frameBuffers.GetCompositeData128("depth", ref _frame[canvas].Pixels);
                                 if (_frame[canvas].IsValid && _data[canvas][layer] != IntPtr.Zero)
                                 {
-                                    SetSize(l.Resolution.X, l.Resolution.Y, newLayerCount);
-                                    PopulateColor(canvas, layer, l.Tile);
+                                    SetSize(frameBuffers.Resolution.X, frameBuffers.Resolution.Y, newLayerCount);
+                                    PopulateColor(canvas, layer, frameBuffers.Tile);
                                 }
 
                             }
                             else
                             {
                                 Aov aov = Aov.Color;
-                                Bunkspeed.Common.Interfaces.Framework.RenderLayers c = _canvases[canvas];
-                                switch (c)
+                                switch (_canvases[canvas])
                                 {
                                     case Bunkspeed.Common.Interfaces.Framework.RenderLayers.Default:
                                         aov = Aov.Color;
@@ -201,11 +200,11 @@ namespace LANLETRA.ProRender.Visualize.Api
                                         aov = Aov.DiffuseAlbedo;
                                         break;
                                 }
-                                GetAOVData(canvas, aov, l);
+                                GetAOVData(canvas, aov, frameBuffers);
                                 if (_frame[canvas].IsValid && _data[canvas][layer] != IntPtr.Zero)
                                 {
-                                    SetSize(l.Resolution.X, l.Resolution.Y, newLayerCount);
-                                    PopulateColor(canvas, layer, l.Tile);
+                                    SetSize(frameBuffers.Resolution.X, frameBuffers.Resolution.Y, newLayerCount);
+                                    PopulateColor(canvas, layer, frameBuffers.Tile);
                                 }
 
                             }
@@ -267,7 +266,7 @@ namespace LANLETRA.ProRender.Visualize.Api
         }
         #endregion
 
-        #region Malfunctions
+        #region Methods
         public void Dispose()
         {
             lock (_lock)
@@ -348,54 +347,54 @@ namespace LANLETRA.ProRender.Visualize.Api
         }
         private void PopulateColor128(int canvas, int layerIndex, Rect2 tile)
         {
-            var p = _frame[canvas].Pixels;
+            var pixels = _frame[canvas].Pixels;
             int startY = tile.Min.Y;
             int endY = tile.Max.Y;
             int startX = tile.Min.X;
             int stride = tile.Size.X * 4;
             int bpp = 16;
-            long t = tile.Size.Y * tile.Size.X;
-            long c = t * bpp;
-            long pc = _width * _height * bpp;
-            if (p.Length >= t && pc >= c)
+            long tilePixelCount = tile.Size.Y * tile.Size.X;
+            long tileByteCount = tilePixelCount * bpp;
+            long bufferByteCount = _width * _height * bpp;
+            if (pixels.Length >= tilePixelCount && bufferByteCount >= tileByteCount)
             {
                 for (int y = startY; y <= endY; y++)
                 {
-                    IntPtr l = IntPtr.Add(_data[canvas][layerIndex], (startY + endY - y) * (_width * bpp) + (startX * bpp));
-                    Marshal.Copy(p, (y - startY) * stride, l, stride);
+                    IntPtr row = IntPtr.Add(_data[canvas][layerIndex], (startY + endY - y) * (_width * bpp) + (startX * bpp));
+                    Marshal.Copy(pixels, (y - startY) * stride, row, stride);
                 }
             }
         }
 
         private unsafe void PopulateColor32(int canvas, int layerIndex, Rect2 tile)
         {
-            var p = _frame[canvas].Pixels;
+            var pixels = _frame[canvas].Pixels;
             int startY = tile.Min.Y;
             int endY = tile.Max.Y;
             int startX = tile.Min.X;
             int endX = tile.Max.X;
             int stride = tile.Size.X * 4;
-            int pstride = _width * 4;
-            long t = tile.Size.Y * tile.Size.X;
-            long c = _width * _height;
+            int targetStride = _width * 4;
+            long tilePixelCount = tile.Size.Y * tile.Size.X;
+            long bufferPixelCount = _width * _height;
             byte* layer;
-            if (p.Length >= t && c >= t)
+            if (pixels.Length >= tilePixelCount && bufferPixelCount >= tilePixelCount)
             {
                 layer = (byte*)_data[canvas][layerIndex].ToPointer();
                 Parallel.For(startY, endY + 1, y =>
                 {
 
 
-                    byte* pa = layer + (startY + endY - y) * pstride;
-                    int rx = (y - startY) * stride;
+                    byte* targetRow = layer + (startY + endY - y) * targetStride;
+                    int tileRowStart = (y - startY) * stride;
                     for (int x = startX; x <= endX; x++)
                     {
-                        int px = rx + (x - startX) * 4;
-                        int px32 = x << 2;
-                        pa[px32] = (byte)Math.Min(255f, p[px] * 255.0f);
-                        pa[px32 + 1] = (byte)Math.Min(255f, p[px + 1] * 255.0f);
-                        pa[px32 + 2] = (byte)Math.Min(255f, p[px + 2] * 255.0f);
-                        pa[px32 + 3] = 255;
+                        int tileIndex = tileRowStart + (x - startX) * 4;
+                        int targetIndex = x << 2;
+                        targetRow[targetIndex] = (byte)Math.Min(255f, pixels[tileIndex] * 255.0f);
+                        targetRow[targetIndex + 1] = (byte)Math.Min(255f, pixels[tileIndex + 1] * 255.0f);
+                        targetRow[targetIndex + 2] = (byte)Math.Min(255f, pixels[tileIndex + 2] * 255.0f);
+                        targetRow[targetIndex + 3] = 255;
                     }
 
                 });
@@ -404,24 +403,24 @@ namespace LANLETRA.ProRender.Visualize.Api
         private unsafe void PopulateAlpha32(int canvas, int layerIndex, Rect2 tile)
         {
 
-            var p = _frame[canvas].Pixels;
+            var pixels = _frame[canvas].Pixels;
             int startY = tile.Min.Y;
             int endY = tile.Max.Y;
             int startX = tile.Min.X;
             int endX = tile.Max.X;
             int stride = tile.Size.X * 4;
-            int pstride = _width * 4;
+            int targetStride = _width * 4;
             void* layer = _data[canvas][layerIndex].ToPointer();
             Parallel.For(startY, endY + 1, y =>
             {
 
-                byte* pa = (byte*)layer + (startY + endY - y) * pstride;
-                int rx = (y - startY) * stride;
+                byte* targetRow = (byte*)layer + (startY + endY - y) * targetStride;
+                int tileRowStart = (y - startY) * stride;
                 for (int x = startX; x <= endX; x++)
                 {
-                    int px = rx + (x - startX) * 4;
-                    int px32 = x << 2;
-                    pa[px32 + 3] = (byte)Math.Min(255f, p[px] * 255.0f);
+                    int tileIndex = tileRowStart + (x - startX) * 4;
+                    int targetIndex = x << 2;
+                    targetRow[targetIndex + 3] = (byte)Math.Min(255f, pixels[tileIndex] * 255.0f);
                 }
             });
         }
@@ -437,14 +436,14 @@ namespace LANLETRA.ProRender.Visualize.Api
             if (width == _width && height == _height && bytesPerPixel == _bytesPerPixel && _layerCount == layerCount)
                 return;
 
-            int canvases = _data.Length;
+            int canvasCount = _data.Length;
             FreeBuffer();
             _width = width;
             _height = height;
             _bytesPerPixel = bytesPerPixel;
             _layerCount = layerCount;
-            _data = new IntPtr[canvases][];
-            for (int cn = 0; cn < canvases; cn++)
+            _data = new IntPtr[canvasCount][];
+            for (int cn = 0; cn < canvasCount; cn++)
             {
                 _data[cn] = new IntPtr[_layerCount];
                 for (int ln = 0; ln < _layerCount; ln++)
@@ -454,7 +453,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             }
         }
 
-        private void WriteToFile(int canvas, int layerCount, string path, ImageFormat format, bool fullRenderTarget)
+        private void WriteToFile(int canvas, int layerIndex, string path, ImageFormat format, bool fullRenderTarget)
         {
             ImageFormatInfo info = new ImageFormatsInfo().GetFormatInfo(format);
             var dir = System.IO.Path.GetDirectoryName(path);
@@ -466,7 +465,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 
             var imgUtil = new ImageFileUtilities();
             var img = fullRenderTarget ?
-                BitmapSource.Create(_width, _height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, _data[canvas][layerCount], _width * _height * 4, _width * 4) :
+                BitmapSource.Create(_width, _height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, _data[canvas][layerIndex], _width * _height * 4, _width * 4) :
                 imgUtil.CreateBitmapSource(_frame[canvas], info);
             imgUtil.WriteBitmapSource(img, path, info);
         }
