@@ -334,11 +334,11 @@ namespace LANLETRA.ProRender.Visualize.Api
             target.GetType().GetProperty(weightName).SetValue(target, color.Max());
         }
 
-        Color3F ClampColorSat(Color3F falloffcolor)
+        Color3F ClampColorSat(Color3F color)
         {
-            return new Color3F(MathHelpers.Clamp(falloffcolor.R, 1e-6f, 0.999999f),
-                               MathHelpers.Clamp(falloffcolor.G, 1e-6f, 0.999999f),
-                               MathHelpers.Clamp(falloffcolor.B, 1e-6f, 0.999999f));
+            return new Color3F(MathHelpers.Clamp(color.R, 1e-6f, 0.999999f),
+                               MathHelpers.Clamp(color.G, 1e-6f, 0.999999f),
+                               MathHelpers.Clamp(color.B, 1e-6f, 0.999999f));
         }
 
         string GetXmlMaterialPath(string fileName)
@@ -409,13 +409,13 @@ namespace LANLETRA.ProRender.Visualize.Api
             Data.RefractionColor = GetRefractionColor(color, ior, solid);
             Data.RefractionIor = solid ? ior : 1 + roughness * 2;
 
-            var absoptionColor = solid ? color : Color.White;
+            var absorptionColor = solid ? color : Color.White;
             var absorptionDistance = Math.Max(value < 1.0f ? 0.0f : 0.25f, colorDensity);
-            absoptionColor /= absorptionDistance;
-            absoptionColor = 1.0f - absoptionColor;
+            absorptionColor /= absorptionDistance;
+            absorptionColor = 1.0f - absorptionColor;
 
             Data.RefractionAbsoprtionDistance = absorptionDistance;
-            Data.RefractionAbsoprtionColor = absoptionColor.Clamp(0.0f, 0.99f);
+            Data.RefractionAbsoprtionColor = absorptionColor.Clamp(0.0f, 0.99f);
 
             Data.RefractionRoughness = Math.Min(roughness * 1.25f, 1.0f);
             Data.RefractionIsThinSurface = solid ? 0 : 0.15f;
@@ -486,7 +486,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 
             if (Data.DiffuseColorImage != null && !Data.DiffuseColorImage.EnableModulation)
             {
-                Data.DiffuseColor = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                Data.DiffuseColor = Color.White;
             }
 
             Data.ReflectionWeight *= 0.98f;
@@ -527,8 +527,8 @@ namespace LANLETRA.ProRender.Visualize.Api
             var roughness = GetRoughness(material.MetalRoughness * 2.0f);
             Data.ReflectionRoughness = roughness;
 
-            var j = Math.Min(1.0f, roughness / 0.75f);
-            Data.CoatingRoughness += (float)Math.Pow(j, 8.0f);
+            var roughnessFactor = Math.Min(1.0f, roughness / 0.75f);
+            Data.CoatingRoughness += (float)Math.Pow(roughnessFactor, 8.0f);
         }
 
         private void CreateMatteMaterial(MatteMaterial material)
@@ -580,7 +580,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 
             if (Data.DiffuseColorImage != null && !Data.DiffuseColorImage.EnableModulation)
             {
-                Data.DiffuseColor = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                Data.DiffuseColor = Color.White;
             }
 
             Data.ReflectionWeight *= 0.98f;
@@ -647,15 +647,15 @@ namespace LANLETRA.ProRender.Visualize.Api
             Data.RefractionColor = GetRefractionColor(color, ior, true);
             Data.RefractionIor = ior;
 
-            var absoptionColor = color;
+            var absorptionColor = color;
             var absorptionDistance = Math.Max(colorValue < 1.0f ? 0.0f : 0.25f, material.ColorDensity);
             absorptionDistance /= Maths.Lerp(Math.Max(1.0f, material.ScatteringCoefficient), 1.0f, Math.Min(absorptionDistance, 1.0f));
 
-            absoptionColor /= absorptionDistance;
-            absoptionColor = 1.0f - absoptionColor;
+            absorptionColor /= absorptionDistance;
+            absorptionColor = 1.0f - absorptionColor;
 
             Data.RefractionAbsoprtionDistance = absorptionDistance;
-            Data.RefractionAbsoprtionColor = absoptionColor.Clamp(0.0f, 0.99f);
+            Data.RefractionAbsoprtionColor = absorptionColor.Clamp(0.0f, 0.99f);
 
             Data.RefractionRoughness = material.Roughness;
             Data.RefractionIsThinSurface = 0;
@@ -680,14 +680,14 @@ namespace LANLETRA.ProRender.Visualize.Api
 
             if (Data.DiffuseColorImage != null && !Data.DiffuseColorImage.EnableModulation)
             {
-                Data.DiffuseColor = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                Data.DiffuseColor = Color.White;
             }
 
             // Reflection
             Data.ReflectionWeight = 1.0f;
             if (material.Workflow == PbrMaterial.WorkflowEnum.Metallic)
             {
-                Data.ReflectionColor = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                Data.ReflectionColor = Color.White;
                 Data.ReflectionRoughness = material.PbrRoughness;
                 Data.RefractionRoughness = material.PbrRoughness;
 
@@ -711,7 +711,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 
                 if (Data.ReflectionColorImage != null && !Data.ReflectionColorImage.EnableModulation)
                 {
-                    Data.ReflectionColor = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                    Data.ReflectionColor = Color.White;
                 }
             }
 
@@ -751,7 +751,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             if (material.PbrClearcoatAmount > 0.0f)
             {
                 Data.CoatingWeight = material.PbrClearcoatAmount;
-                Data.CoatingColor = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                Data.CoatingColor = Color.White;
                 Data.CoatingRoughness = material.PbrClearcoatRoughness;
                 Data.CoatingIor = material.PbrIor;
             }
@@ -820,7 +820,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             {
                 item.Apply(Data);
 
-                // get additional flake-related parmaters
+                // get additional flake-related parameters
                 if (item.ParameterName == "enable_flakes")
                 {
                     Data.EnableFlakes = item.GetBool();

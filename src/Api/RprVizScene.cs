@@ -351,9 +351,9 @@ namespace LANLETRA.ProRender.Visualize.Api
         /// <param name="camera">The camera.</param>
         public void AddCamera(string name, Camera camera)
         {
-            var vic = new RprVizCamera(name, camera, Events);
-            AddItem(vic);
-            _currentCamera = vic;
+            var vizCamera = new RprVizCamera(name, camera, Events);
+            AddItem(vizCamera);
+            _currentCamera = vizCamera;
         }
 
         /// <summary>
@@ -371,13 +371,13 @@ namespace LANLETRA.ProRender.Visualize.Api
                 return;
             }
 
-            var vic = GetItem(name) as RprVizCamera;
-            if (vic != null)
+            var vizCamera = GetItem(name) as RprVizCamera;
+            if (vizCamera != null)
             {
-                vic.Update(camera);
+                vizCamera.Update(camera);
 
                 // Store the current camera for later use.
-                _currentCamera = vic;
+                _currentCamera = vizCamera;
             }
         }
 
@@ -385,8 +385,8 @@ namespace LANLETRA.ProRender.Visualize.Api
         {
             if (_currentCamera != null)
             {
-                float shutterSpeed = time / 0.06F;
-                _currentCamera.SetExposure(shutterSpeed);
+                float exposure = time / 0.06F;
+                _currentCamera.SetExposure(exposure);
             }
         }
 
@@ -443,8 +443,8 @@ namespace LANLETRA.ProRender.Visualize.Api
                 return;
             }
 
-            var vim = new RprVizMesh(name, mesh, Renderer, Events);
-            AddItem(vim);
+            var vizMesh = new RprVizMesh(name, mesh, Renderer, Events);
+            AddItem(vizMesh);
         }
 
         /// <summary>
@@ -454,8 +454,8 @@ namespace LANLETRA.ProRender.Visualize.Api
         /// <param name="mesh">The mesh.</param>
         public void UpdateTriangleMesh(string name, TriangleMesh mesh)
         {
-            var vim = GetItem(name) as RprVizMesh;
-            vim?.UpdateBaseMesh(mesh);
+            var vizMesh = GetItem(name) as RprVizMesh;
+            vizMesh?.UpdateBaseMesh(mesh);
         }
 
         /// <summary>
@@ -465,8 +465,8 @@ namespace LANLETRA.ProRender.Visualize.Api
         /// <param name="displacable">if set to <c>true</c> [displacable].</param>
         public void UpdateTriangleMeshDisplacability(string name, bool displacable)
         {
-            var vim = GetItem(name) as RprVizMesh;
-            vim?.UpdateDisplacability(displacable);
+            var vizMesh = GetItem(name) as RprVizMesh;
+            vizMesh?.UpdateDisplacability(displacable);
         }
 
         /// <summary>
@@ -476,17 +476,17 @@ namespace LANLETRA.ProRender.Visualize.Api
         /// <param name="maxEdgeLength">Length of the maximum edge.</param>
         public void UpdateTriangleMeshApprox(string name, float maxEdgeLength)
         {
-            var vim = GetItem(name) as RprVizMesh;
-            vim?.UpdateApprox(maxEdgeLength);
+            var vizMesh = GetItem(name) as RprVizMesh;
+            vizMesh?.UpdateApprox(maxEdgeLength);
         }
 
         public void RemoveTriangleMesh(string name)
         {
-            var vim = GetItem(name) as RprVizMesh;
-            if (vim == null)
+            var vizMesh = GetItem(name) as RprVizMesh;
+            if (vizMesh == null)
                 return;
 
-            if (vim.Delete())
+            if (vizMesh.Delete())
             {
                 _items.Remove(name);
             }
@@ -499,12 +499,12 @@ namespace LANLETRA.ProRender.Visualize.Api
         /// <param name="group">The group.</param>
         public void AddGroup(string name, Group group)
         {
-            var vim = new RprVizGroup(name, group, Events);
-            _groups[name] = vim;
-            AddItem(vim);
+            var vizGroup = new RprVizGroup(name, group, Events);
+            _groups[name] = vizGroup;
+            AddItem(vizGroup);
 
             // Add the instances to the group.
-            vim.SetInstances(GetInstances(group.Attached), true);
+            vizGroup.SetInstances(GetInstances(group.Attached), true);
         }
 
         /// <summary>
@@ -514,8 +514,8 @@ namespace LANLETRA.ProRender.Visualize.Api
         /// <param name="group">The group.</param>
         public void UpdateGroup(string name, Group group)
         {
-            var vim = GetGroup(name);
-            vim?.SetInstances(GetInstances(group.Attached), true);
+            var vizGroup = GetGroup(name);
+            vizGroup?.SetInstances(GetInstances(group.Attached), true);
         }
 
         /// <summary>
@@ -529,16 +529,16 @@ namespace LANLETRA.ProRender.Visualize.Api
             var instItem = GetInstanceItem(name, instance.Attached);
 
             // Try to get a group instance.
-            var group = GetInstance(instance.Attached);
-            var grVizMat = GetMaterial(instance);
+            var groupInstance = GetInstance(instance.Attached);
+            var material = GetMaterial(instance);
             RprVizInstance newInstance = null;
             if (instItem != null)
             {
-                newInstance = new RprVizInstance(name, instItem, grVizMat);
+                newInstance = new RprVizInstance(name, instItem, material);
             }
-            else if (group != null)
+            else if (groupInstance != null)
             {
-                newInstance = new RprVizInstance(name, group, grVizMat);
+                newInstance = new RprVizInstance(name, groupInstance, material);
             }
 
             if (newInstance != null && !_instances.ContainsKey(name))
@@ -662,9 +662,9 @@ namespace LANLETRA.ProRender.Visualize.Api
                 return;
             }
 
-            var fromInst = attributes.HasEntry(CutoutOpacity);
+            var hasCutoutOpacity = attributes.HasEntry(CutoutOpacity);
 
-            var mat = GetMaterial(instanceName, fromInst);
+            var mat = GetMaterial(instanceName, hasCutoutOpacity);
             if (mat != null)
             {
                 mat.SetAttributes(attributes);
@@ -699,7 +699,7 @@ namespace LANLETRA.ProRender.Visualize.Api
                 Rpr.ContextSetParameterByKey1u(
                     Context.Renderer.Context.Ptr,
                     Rpr.ContextInfo.RenderMode,
-                    (uint)(int)Context.Config.Renderer.RenderQuality
+                    (uint)Context.Config.Renderer.RenderQuality
                 );
             }
         }
@@ -828,10 +828,10 @@ namespace LANLETRA.ProRender.Visualize.Api
             if (!options.HasEntry(ProgressiveRenderingMaxSamples))
                 return;
 
-            var comp = new CompletionData();
-            comp.Type = CompletionType.PassLimit;
-            comp.PassLimit.LimitCount = (uint)options.GetInt(ProgressiveRenderingMaxSamples);
-            Renderer.SetCompletionOverride(comp);
+            var completion = new CompletionData();
+            completion.Type = CompletionType.PassLimit;
+            completion.PassLimit.LimitCount = (uint)options.GetInt(ProgressiveRenderingMaxSamples);
+            Renderer.SetCompletionOverride(completion);
         }
 
         /// <summary>
@@ -843,12 +843,12 @@ namespace LANLETRA.ProRender.Visualize.Api
         private RprVizInstance GetInstance(string name, bool create = true)
         {
             RprVizInstance instance = null;
-            if (!_instances.TryGetValue(name, out instance) & create)
+            if (!_instances.TryGetValue(name, out instance) && create)
             {
-                RprVizItem iitem = null;
-                if (_items.TryGetValue(name, out iitem))
+                RprVizItem item = null;
+                if (_items.TryGetValue(name, out item))
                 {
-                    instance = new RprVizInstance(name, iitem, null);
+                    instance = new RprVizInstance(name, item, null);
                     _instances.Add(name, instance);
                 }
             }
@@ -986,11 +986,11 @@ namespace LANLETRA.ProRender.Visualize.Api
             var instance = GetInstance(instanceName);
             if (instance != null)
             {
-                var mesh = GetInstanceItem(instanceName, instance.ItemName) as RprVizMeshInstance;
-                if (mesh != null)
+                var meshInstance = GetInstanceItem(instanceName, instance.ItemName) as RprVizMeshInstance;
+                if (meshInstance != null)
                 {
                     var sourceShader = _shaders.Get(coordinateTransformShaderName);
-                    mesh.SetProjectorShader(sourceShader); 
+                    meshInstance.SetProjectorShader(sourceShader); 
                 }
             }
         }
