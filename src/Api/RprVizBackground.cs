@@ -76,7 +76,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 			_newData = _data.Copy();
 
 			bool hasSkyImage = false;
-			bool hasBgVisiblityOverride = false;
+			bool hasBgVisibilityOverride = false;
 
 			if (options.HasEntry(EnvHdri))
 			{
@@ -110,7 +110,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 			}
 			if (options.HasEntry(EnvMatte))
 			{
-				hasBgVisiblityOverride = true;
+				hasBgVisibilityOverride = true;
 				SetBackgroundColorVisible(options.GetBool(EnvMatte));
 			}
 			if (options.HasEntry(EnvRadius))
@@ -127,7 +127,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 			}
 			if (options.HasEntry(IrayBackgroundColor))
 			{
-				hasBgVisiblityOverride = true;
+				hasBgVisibilityOverride = true;
 				SetBackgroundColorVisible(true);
 			}
 			if (options.HasEntry(EnvBackplate))
@@ -153,7 +153,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 					_newData.EnvironmentType = EnvironmentType.Image;
 				}
 
-				if (!hasBgVisiblityOverride)
+				if (!hasBgVisibilityOverride)
 				{
 					SetBackgroundColorVisible(false);
 				}
@@ -230,9 +230,9 @@ namespace LANLETRA.ProRender.Visualize.Api
 			_newData.EnvironmentRotation = Maths.ToDegrees(rotation);
 		}
 
-		private void SetEnvironmentMirror(bool mirror)
+		private void SetEnvironmentMirror(bool flipImageX)
 		{
-			_newData.EnvironmentMirror = !mirror;
+			_newData.EnvironmentMirror = !flipImageX;
 		}
 
 		private void SetEnvironmentImageFlipY(bool flipY)

@@ -21,7 +21,7 @@ namespace LANLETRA.ProRender.Visualize.Api
       private bool _denoiserAvailable;
       private bool _denoiserEnabled;
       private int _denoiserStartIteration;
-      private string SphericalLensDistortion = "spherical";
+      private const string SphericalLensDistortion = "spherical";
       private BvCamera Camera { get; set; }
 
       private const string MipLensDistortionType = "mip_lens_distortion_type";

@@ -12,7 +12,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 {
    public class RprVizContext : IDisposable
    {
-      private string ThumbnailSceneIdPrefix = "thumbnail_scene";
+      private const string ThumbnailSceneIdPrefix = "thumbnail_scene";
       private const uint CpuDeviceFlag = (uint)RenderDevice.CPU;
       private RprRenderer _renderer;
       private RprVizScene _scene;

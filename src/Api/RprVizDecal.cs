@@ -319,8 +319,8 @@ namespace LANLETRA.ProRender.Visualize.Api
 				return Matrix.Identity;
 			}
 
-			var baseTransform = Shaders.Get(Decal.projectionReference);
-			return baseTransform?.WorldTransform ?? Matrix.Identity;
+			var projectionShader = Shaders.Get(Decal.projectionReference);
+			return projectionShader?.WorldTransform ?? Matrix.Identity;
 		}
 
 		private Matrix GetProjectionTransform()
@@ -330,8 +330,8 @@ namespace LANLETRA.ProRender.Visualize.Api
 				return Matrix.Identity;
 			}
 
-			var projectionTransform = Shaders.Get(Decal.coordinateProjectionReference);
-			return projectionTransform?.WorldTransform ?? Matrix.Identity;
+			var coordinateShader = Shaders.Get(Decal.coordinateProjectionReference);
+			return coordinateShader?.WorldTransform ?? Matrix.Identity;
 		}
 
 		private DecalProjectionType GetProjectionType()

@@ -121,7 +121,7 @@ namespace LANLETRA.ProRender.Visualize.Api
             // Transform faces
             indices = new int[faceCount * 3];
             UvDensity = 0;
-            int uvDensityFaceCount = 0;
+            int uvDensityEdgeCount = 0;
             bool vertsUvsMatch = (uvCount == vertexCount);
             for (int i = 0; i < faceCount; i++)
             {
@@ -156,42 +156,42 @@ namespace LANLETRA.ProRender.Visualize.Api
                     float u2 = uvs[v2 * 2];
                     float v2_uv = uvs[v2 * 2 + 1];
 
-                    Vector3 VI0 = new Vector3(x0, y0, z0);
-                    Vector3 VI1 = new Vector3(x1, y1, z1);
-                    Vector3 VI2 = new Vector3(x2, y2, z2);
-                    Vector2 UVI0 = new Vector2(u0, v0_uv);
-                    Vector2 UVI1 = new Vector2(u1, v1_uv);
-                    Vector2 UVI2 = new Vector2(u2, v2_uv);
+                    Vector3 p0 = new Vector3(x0, y0, z0);
+                    Vector3 p1 = new Vector3(x1, y1, z1);
+                    Vector3 p2 = new Vector3(x2, y2, z2);
+                    Vector2 uv0 = new Vector2(u0, v0_uv);
+                    Vector2 uv1 = new Vector2(u1, v1_uv);
+                    Vector2 uv2 = new Vector2(u2, v2_uv);
 
-                    float lenA = (VI0 - VI1).Length;
-                    float lenB = (VI0 - VI2).Length;
-                    float lenC = (VI1 - VI2).Length;
+                    float lenA = (p0 - p1).Length;
+                    float lenB = (p0 - p2).Length;
+                    float lenC = (p1 - p2).Length;
 
-                    float segA = (UVI0 - UVI1).Length;
-                    float segB = (UVI0 - UVI2).Length;
-                    float segC = (UVI1 - UVI2).Length;
+                    float uvLenA = (uv0 - uv1).Length;
+                    float uvLenB = (uv0 - uv2).Length;
+                    float uvLenC = (uv1 - uv2).Length;
 
                     float EPSILON = 0.00001f;
 
-                    if (lenA > EPSILON && segA > EPSILON)
+                    if (lenA > EPSILON && uvLenA > EPSILON)
                     {
-                        UvDensity += (float)(lenA / segA);
-                        uvDensityFaceCount++;
+                        UvDensity += lenA / uvLenA;
+                        uvDensityEdgeCount++;
                     }
-                    if (lenB > EPSILON && segB > EPSILON)
+                    if (lenB > EPSILON && uvLenB > EPSILON)
                     {
-                        UvDensity += (float)(lenB / segB);
-                        uvDensityFaceCount++;
+                        UvDensity += lenB / uvLenB;
+                        uvDensityEdgeCount++;
                     }
-                    if (lenC > EPSILON && segC > EPSILON)
+                    if (lenC > EPSILON && uvLenC > EPSILON)
                     {
-                        UvDensity += (float)(lenC / segC);
-                        uvDensityFaceCount++;
+                        UvDensity += lenC / uvLenC;
+                        uvDensityEdgeCount++;
                     }
                 }
             }
 
-            UvDensity = uvDensityFaceCount > 0 ? UvDensity / uvDensityFaceCount : 1;
+            UvDensity = uvDensityEdgeCount > 0 ? UvDensity / uvDensityEdgeCount : 1;
 
             // Mesh data
             var data = new MeshData(0, 0, Name, Name, isUpdate ? MeshDataType.Update : MeshDataType.Create, null, false, positions, normals, uvs, indices, 0, vertexCount, faceCount, 2, null, null);

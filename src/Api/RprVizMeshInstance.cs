@@ -159,10 +159,10 @@ namespace LANLETRA.ProRender.Visualize.Api
                 return;
 
             // Visibility settings
-            var transparent = Material != null && Material.Data != null && !Material.Data.IsCompletelyTransparent;
+            var hasVisibleMaterial = Material != null && Material.Data != null && !Material.Data.IsCompletelyTransparent;
             var visibleInPrimaryRays = Enabled;
             var visibleInSecondaryRays = Enabled;
-            var visibleInAnyRays = Active && transparent;
+            var visibleInAnyRays = Active && hasVisibleMaterial;
             Renderer.Systems.Model.SetShapeGroupVisibility(Name, visibleInAnyRays, visibleInPrimaryRays, visibleInSecondaryRays);
         }
 
@@ -197,7 +197,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 
         private void UpdateAppliedDecals()
         {
-            var applicableInstances = new HashSet<string>();
+            var applicableDecalNames = new HashSet<string>();
             var disabledDecalInstances = new HashSet<string>(_disabledDecalInstanceNames);
             foreach (var instanceName in _decalInstanceNames)
             {
@@ -206,11 +206,11 @@ namespace LANLETRA.ProRender.Visualize.Api
                     RprVizInstance instance = null;
                     if (Instances.TryGetValue(instanceName, out instance))
                     {
-                        applicableInstances.Add(instance.ItemName);
+                        applicableDecalNames.Add(instance.ItemName);
                     }
                 }
             }
-            Decals.ApplyToTarget(Name, applicableInstances);
+            Decals.ApplyToTarget(Name, applicableDecalNames);
         }
 
         private RprVizShader ProjectorShader { get; set; }
