@@ -8,11 +8,11 @@ namespace LANLETRA.ProRender.Visualize.Api
 {
     class RprTileSplitter : ITileSplitter
     {
-        public List<Tile> SplitTiles(TilingStrategy strategy, Int2 resoluition)
+        public List<Tile> SplitTiles(TilingStrategy strategy, Int2 resolution)
         {
             var tiles = new List<Tile>();
 
-            long imageArea = (long)resoluition.x * resoluition.y;
+            long imageArea = (long)resolution.x * resolution.y;
             long maxArea = MaxSize(strategy);
 
             // tiles = number of times we can divide it by maxArea
@@ -23,7 +23,7 @@ namespace LANLETRA.ProRender.Visualize.Api
 
             for (int i = 0; i < numTiles; i++)
             {
-                if (resoluition.x / numHorzTiles > resoluition.y / numVertTiles)
+                if (resolution.x / numHorzTiles > resolution.y / numVertTiles)
                 {
                     numHorzTiles++;
                 }
@@ -33,13 +33,13 @@ namespace LANLETRA.ProRender.Visualize.Api
                 }
             }
 
-            int tileWidth = (resoluition.x - 1) / numHorzTiles + 1;
-            int tileHeight = (resoluition.y - 1) / numVertTiles + 1;
+            int tileWidth = (resolution.x - 1) / numHorzTiles + 1;
+            int tileHeight = (resolution.y - 1) / numVertTiles + 1;
 
             for (int i = 0; i < numHorzTiles; i++)
             for (int j = numVertTiles - 1; j >= 0; j--)
             {
-                var tile = CreateTile(i, j, tileWidth, tileHeight, 2, resoluition);
+                var tile = CreateTile(i, j, tileWidth, tileHeight, 2, resolution);
                 tiles.Add(tile);
             }
 

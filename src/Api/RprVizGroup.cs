@@ -36,16 +36,16 @@ namespace LANLETRA.ProRender.Visualize.Api
 
 		public void SetInstances(List<RprVizInstance> instances, bool setStatusChildren = true)
 		{
-			var targetInstances = new List<RprVizInstance>();
+			var removedInstances = new List<RprVizInstance>();
 			foreach (var instance in _instances)
 			{
 				if (!instances.Contains(instance))
 				{
-					targetInstances.Add(instance);
+					removedInstances.Add(instance);
 				}
 			}
 
-			foreach (var instance in targetInstances)
+			foreach (var instance in removedInstances)
 			{
 				instance.ResetStatus();
 			}

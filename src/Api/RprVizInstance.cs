@@ -78,9 +78,9 @@ namespace LANLETRA.ProRender.Visualize.Api
 			StatusSet = false;
 		}
 
-		public void SetTransform(Matrix34 t)
+		public void SetTransform(Matrix34 transform)
 		{
-			LocalTransform = Matrix.FromViz(t);
+			LocalTransform = Matrix.FromViz(transform);
 			Item?.SetTransform(LocalTransform);
 		}
 

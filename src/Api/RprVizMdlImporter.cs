@@ -28,12 +28,12 @@ namespace LANLETRA.ProRender.Visualize.Api
             var matDefinitionInfo = new MdlMaterialDefinitionInfo();
             matDefinitionInfo.MaterialDefinitionName = materialName;
             matDefinitionInfo.DisplayName = materialName;
-            var MdlDefinitionsList = new List<IMdlMaterialDefinitionInfo>();
-            MdlDefinitionsList.Add(matDefinitionInfo);
+            var definitions = new List<IMdlMaterialDefinitionInfo>();
+            definitions.Add(matDefinitionInfo);
             var mdlInfo = new MdlModuleInfo()
             {
                 ModuleName = materialName,
-                MaterialDefinitionList = new List<IMdlMaterialDefinitionInfo>(MdlDefinitionsList)
+                MaterialDefinitionList = new List<IMdlMaterialDefinitionInfo>(definitions)
             };
             return mdlInfo;
         }

@@ -109,9 +109,9 @@ namespace LANLETRA.ProRender.Visualize.Api
             if (!Attributes.HasEntry(Transform))
                 return;
 
-            var mat = Matrix.FromViz(Attributes.GetMatrix44(Transform));
+            var transform = Matrix.FromViz(Attributes.GetMatrix44(Transform));
 
-            SetTransform(mat);
+            SetTransform(transform);
         }
 
         /// <summary>
@@ -122,9 +122,9 @@ namespace LANLETRA.ProRender.Visualize.Api
             if (!Attributes.HasEntry(ProjectionTransform) || Attributes.HasEntry(Transform))
                 return;
 
-            var mat = Matrix.FromViz(Attributes.GetMatrix44(ProjectionTransform));
+            var transform = Matrix.FromViz(Attributes.GetMatrix44(ProjectionTransform));
 
-            SetTransform(mat);
+            SetTransform(transform);
         }
 
         /// <summary>

@@ -21,11 +21,11 @@ namespace LANLETRA.ProRender.Visualize.Api
         private volatile int _inProgressCount = 0;
         private volatile bool	_cancelTasks = false;
 
-        public RprVizSunSky(IEventAggregator Events)
+        public RprVizSunSky(IEventAggregator events)
         {
             Settings = new SkySettings();
             Settings.Multiplier = 0;
-            _events = Events;
+            _events = events;
         }
 
         public Image EnvImage

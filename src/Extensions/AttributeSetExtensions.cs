@@ -76,11 +76,11 @@ namespace LANLETRA.ProRender.Visualize.Extensions
                 return null;
             }
 
-            var @ref = entry.Value as Ref;
+            var reference = entry.Value as Ref;
 
-            if (@ref != null)
+            if (reference != null)
             {
-                return @ref.Reference;
+                return reference.Reference;
             }
 
             return entry.Value as string;

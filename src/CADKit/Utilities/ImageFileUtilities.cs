@@ -8,7 +8,7 @@ namespace LANLETRA.ProRender.CADKit.Utilities
 {
     internal class ImageFileUtilities
     {
-        public static readonly string[] ImageExtentions = { ".png", ".jpg", ".jpeg", ".dds", ".tga", ".tif", ".tiff", ".bmp" };
+        public static readonly string[] ImageExtensions = { ".png", ".jpg", ".jpeg", ".dds", ".tga", ".tif", ".tiff", ".bmp" };
 
         private ImageFormatsInfo _formats;
         private string _dialogFilter;
@@ -31,23 +31,23 @@ namespace LANLETRA.ProRender.CADKit.Utilities
         }
         /// <summary>
         /// a little convenience function for making a Windows SaveFileDialog filter string
-        /// from an array of file extentions
+        /// from an array of file extensions
         /// </summary>
         /// <param name="text"></param>
-        /// <param name="extentions"></param>
+        /// <param name="extensions"></param>
         /// <returns></returns>
-        public static string GenerateFilterByExtArray(string text, string[] extentions)
+        public static string GenerateFilterByExtArray(string text, string[] extensions)
         {
-            if (extentions.Length == 0)
+            if (extensions.Length == 0)
             {
                 return text + "(*.*)|*.*";
             }
             string allfiles = "";
-            string lastEntry = extentions[extentions.Length - 1];
-            foreach (var extention in extentions)
+            string lastEntry = extensions[extensions.Length - 1];
+            foreach (var extension in extensions)
             {
-                allfiles = allfiles + "*" + extention;
-                if (!(lastEntry).Equals(extention))
+                allfiles = allfiles + "*" + extension;
+                if (!lastEntry.Equals(extension))
                 {
                     allfiles = allfiles + ";";
                 }

@@ -192,7 +192,7 @@ namespace Bunkspeed.Common.Interfaces.Raytrace
     /// <summary>Splits a large image into tiles (implemented by RprTileSplitter).</summary>
     public interface ITileSplitter
     {
-        List<Tile> SplitTiles(TilingStrategy strategy, Int2 resoluition);
+        List<Tile> SplitTiles(TilingStrategy strategy, Int2 resolution);
     }
 
     /// <summary>Cluster rendering; the plug-in offers none.</summary>
